@@ -295,11 +295,9 @@ internal class DevicesTestForm : Form
         _isPuls1Connected    = isPuls1Connected;
         _isPuls2Connected    = isPuls2Connected;
 
-        // Background thread, so an open overlay never keeps the process alive. It starts before
-        // the form has a handle; BeginInvoke can only succeed once the handle exists, and the
-        // catch in PollLoop absorbs earlier failures.
+        // Background thread, so an open overlay never keeps the process alive. OnLoad starts it
+        // once the form has a handle, since BeginInvoke can only succeed then.
         _pollThread = new Thread(PollLoop) { IsBackground = true, Name = "DevicesTestPoll" };
-        _pollThread.Start();
         // Centred on the owner; for example, an owner 1000 px wide at x = 200 and a form 800 px
         // wide give x = 300. This uses the unscaled size, because OnLoad scales later.
         Location = new Point(
@@ -336,6 +334,7 @@ internal class DevicesTestForm : Form
         // off.
         using (var g = Graphics.FromHwnd(IntPtr.Zero)) _dpiScale = g.DpiX / 96f;
         ApplyDpiScale();
+        _pollThread.Start();
     }
 
     // ── Rendering ────────────────────────────────────────────────────────────
