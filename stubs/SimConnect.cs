@@ -28,7 +28,6 @@ public class SIMCONNECT_RECV_EVENT_FILENAME : SIMCONNECT_RECV_EVENT
 
 public class SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE : SIMCONNECT_RECV
 {
-    public uint dwRequestID;
     public object[] dwData = Array.Empty<object>();
 }
 
@@ -109,7 +108,7 @@ public class SimConnect : IDisposable
 
         var requests = _requests.ToArray();
         _requests.Clear();
-        foreach (var (request, define) in requests)
+        foreach (var (_, define) in requests)
         {
             // The registered struct's fields take the defined simvars in definition order.
             object data = Activator.CreateInstance(_structs[define]);
@@ -122,7 +121,7 @@ public class SimConnect : IDisposable
                     ? value ?? ""
                     : double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : 0.0);
             }
-            OnRecvSimobjectDataBytype?.Invoke(this, new SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE { dwRequestID = Convert.ToUInt32(request), dwData = new[] { data } });
+            OnRecvSimobjectDataBytype?.Invoke(this, new SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE { dwData = new[] { data } });
         }
     }
 
