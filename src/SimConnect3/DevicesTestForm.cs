@@ -229,7 +229,8 @@ internal class DevicesTestForm : Form
         BackColor          = Color.Black;
         DoubleBuffered     = true;
 
-        using var stream = System.Reflection.Assembly.GetExecutingAssembly()
+        // The stream stays open, since the image reads from it for as long as it is in use.
+        var stream = System.Reflection.Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("LorvaVia.Resources.devices_test_background_b.png");
         // Without the embedded background the form falls back to 500x200. OnPaint then draws no
         // rotaries, because their geometry is relative to the image size.

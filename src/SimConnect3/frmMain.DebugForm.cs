@@ -106,15 +106,13 @@ namespace SimConnect3
                 ctrl.Location = new Point((int)(ctrl.Left * scale), (int)(ctrl.Top * scale));
                 ctrl.Size = new Size((int)(ctrl.Width * scale), (int)(ctrl.Height * scale));
             }
+            // The fonts are sized in points, which already follow the DPI, so they keep their size.
+        }
 
-            // Scale fonts
-            _headerFont = new Font(_headerFont.FontFamily, _headerFont.Size * scale, _headerFont.Style, GraphicsUnit.Point);
-            _dataFont = new Font(_dataFont.FontFamily, _dataFont.Size * scale, _dataFont.Style, GraphicsUnit.Point);
-
-            _lblLat.Font = _headerFont;
-            _lblVert.Font = _headerFont;
-            txtLateral.Font = _dataFont;
-            txtVertical.Font = _dataFont;
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing) { _headerFont.Dispose(); _dataFont.Dispose(); }
         }
 
         /// <summary>
@@ -128,7 +126,8 @@ namespace SimConnect3
             {
                 // BeginInvoke does not wait, so the caller is not blocked; the closure captures
                 // the arguments as they were at the time of the call.
-                BeginInvoke(new Action(() => UpdateModes(d, isSessionActive, flightFile)));
+                try { BeginInvoke(new Action(() => UpdateModes(d, isSessionActive, flightFile))); }
+                catch (InvalidOperationException) { /* closed between the IsDisposed check and the post */ }
                 return;
             }
 
