@@ -36,8 +36,8 @@ internal class DevicesTestForm : Form
     /// </summary>
     private static readonly RotaryRects[] _rects =
     {
-        MakeRects(0, 0),    MakeRects(126, 0),   MakeRects(253, 0),   MakeRects(380, 0),
-        MakeRects(126, 150), MakeRects(253, 150), MakeRects(380, 150), MakeRects(0, 150),
+        MakeRects(0, 0),    MakeRects(Rot2OffsetX, 0),   MakeRects(Rot3OffsetX, 0),   MakeRects(Rot4OffsetX, 0),
+        MakeRects(Rot2OffsetX, T2GCOffsetY), MakeRects(Rot3OffsetX, T2GCOffsetY), MakeRects(Rot4OffsetX, T2GCOffsetY), MakeRects(0, T2GCOffsetY),
     };
 
     private const int Rot2OffsetX = 126;
