@@ -432,7 +432,7 @@ internal class DevicesTestForm : Form
 
             // DateTime ticks are 100 ns, so 10,000 ticks are 1 ms. 400000 is 40 ms, 300000 is 30
             // ms and 150000 is 15 ms.
-            var now2 = DateTime.UtcNow.Ticks;
+            var now = DateTime.UtcNow.Ticks;
 
             // ── Device disconnect cleanup (runs every cycle, covers mid-monitor disconnect) ──
             for (int d = 0; d < 8; d++)
@@ -452,31 +452,31 @@ internal class DevicesTestForm : Form
             // ── Puls1 rising-edge → 40 ms visual stretch ──
             for (int i = 0; i < 12; i++)
                 if (puls1Raw[i] && !_prevPuls1[i])
-                    _puls1Until[i] = now2 + 400000L;
+                    _puls1Until[i] = now + 400000L;
 
             // ── Puls2 rising-edge → 40 ms visual stretch ──
             // Some lamps are also lit by a second and third button range.
-            if (p2raw[0] && !_prevP2[0] || (p2raw[12] && !_prevP2[12]) || (p2raw[18] && !_prevP2[18])) _puls2Until[0] = now2 + 400000L;
-            if (p2raw[1] && !_prevP2[1] || (p2raw[13] && !_prevP2[13]) || (p2raw[19] && !_prevP2[19])) _puls2Until[1] = now2 + 400000L;
-            if (p2raw[2] && !_prevP2[2] || (p2raw[14] && !_prevP2[14]) || (p2raw[20] && !_prevP2[20])) _puls2Until[2] = now2 + 400000L;
-            if (p2raw[3] && !_prevP2[3]) _puls2Until[3] = now2 + 400000L;
-            if (p2raw[4] && !_prevP2[4] || (p2raw[24] && !_prevP2[24])) _puls2Until[4] = now2 + 400000L;
-            if (p2raw[5] && !_prevP2[5]) _puls2Until[5] = now2 + 400000L;
-            if (p2raw[6] && !_prevP2[6] || (p2raw[15] && !_prevP2[15]) || (p2raw[21] && !_prevP2[21])) _puls2Until[6] = now2 + 400000L;
-            if (p2raw[7] && !_prevP2[7] || (p2raw[16] && !_prevP2[16]) || (p2raw[22] && !_prevP2[22])) _puls2Until[7] = now2 + 400000L;
-            if (p2raw[8] && !_prevP2[8] || (p2raw[17] && !_prevP2[17]) || (p2raw[23] && !_prevP2[23])) _puls2Until[8] = now2 + 400000L;
-            if (p2raw[9] && !_prevP2[9]) _puls2Until[9] = now2 + 400000L;
-            if (p2raw[10] && !_prevP2[10]) _puls2Until[10] = now2 + 400000L;
-            if (p2raw[11] && !_prevP2[11]) _puls2Until[11] = now2 + 400000L;
+            if (p2raw[0] && !_prevP2[0] || (p2raw[12] && !_prevP2[12]) || (p2raw[18] && !_prevP2[18])) _puls2Until[0] = now + 400000L;
+            if (p2raw[1] && !_prevP2[1] || (p2raw[13] && !_prevP2[13]) || (p2raw[19] && !_prevP2[19])) _puls2Until[1] = now + 400000L;
+            if (p2raw[2] && !_prevP2[2] || (p2raw[14] && !_prevP2[14]) || (p2raw[20] && !_prevP2[20])) _puls2Until[2] = now + 400000L;
+            if (p2raw[3] && !_prevP2[3]) _puls2Until[3] = now + 400000L;
+            if (p2raw[4] && !_prevP2[4] || (p2raw[24] && !_prevP2[24])) _puls2Until[4] = now + 400000L;
+            if (p2raw[5] && !_prevP2[5]) _puls2Until[5] = now + 400000L;
+            if (p2raw[6] && !_prevP2[6] || (p2raw[15] && !_prevP2[15]) || (p2raw[21] && !_prevP2[21])) _puls2Until[6] = now + 400000L;
+            if (p2raw[7] && !_prevP2[7] || (p2raw[16] && !_prevP2[16]) || (p2raw[22] && !_prevP2[22])) _puls2Until[7] = now + 400000L;
+            if (p2raw[8] && !_prevP2[8] || (p2raw[17] && !_prevP2[17]) || (p2raw[23] && !_prevP2[23])) _puls2Until[8] = now + 400000L;
+            if (p2raw[9] && !_prevP2[9]) _puls2Until[9] = now + 400000L;
+            if (p2raw[10] && !_prevP2[10]) _puls2Until[10] = now + 400000L;
+            if (p2raw[11] && !_prevP2[11]) _puls2Until[11] = now + 400000L;
 
             // ── Rotary fill-green on rising-edge ──
             for (int d = 0; d < 8; d++)
                 if (rotRaw[d][0] && !_rot[d].PrevFill)
-                    _rot[d].FillGreenOnUntil = now2 + 400000L;
+                    _rot[d].FillGreenOnUntil = now + 400000L;
 
             // T2 R4 B38 rising edge lights the green fill of rotary 6.
             if (r4b38 && !_prevT2R4B38)
-                _rot[6].FillGreenOnUntil = now2 + 400000L;
+                _rot[6].FillGreenOnUntil = now + 400000L;
 
             // ── Rotary semaphore: queue rising edges per ring (3 rings per device) ──
             for (int d = 0; d < 8; d++)
@@ -505,19 +505,19 @@ internal class DevicesTestForm : Form
             {
                 for (int r = 0; r < 3; r++)
                 {
-                    if (_semState[d, r] == 1 && now2 >= _semUntil[d, r]) { _semState[d, r] = 2; _semUntil[d, r] = now2 + 150000L; }
-                    if (_semState[d, r] == 2 && now2 >= _semUntil[d, r])
+                    if (_semState[d, r] == 1 && now >= _semUntil[d, r]) { _semState[d, r] = 2; _semUntil[d, r] = now + 150000L; }
+                    if (_semState[d, r] == 2 && now >= _semUntil[d, r])
                     {
-                        if (_semCwQ[d, r] > 0) { _semCwQ[d, r]--; _semCw[d, r] = true; _semState[d, r] = 1; _semUntil[d, r] = now2 + 300000L; }
-                        else if (_semCcwQ[d, r] > 0) { _semCcwQ[d, r]--; _semCw[d, r] = false; _semState[d, r] = 1; _semUntil[d, r] = now2 + 300000L; }
+                        if (_semCwQ[d, r] > 0) { _semCwQ[d, r]--; _semCw[d, r] = true; _semState[d, r] = 1; _semUntil[d, r] = now + 300000L; }
+                        else if (_semCcwQ[d, r] > 0) { _semCcwQ[d, r]--; _semCw[d, r] = false; _semState[d, r] = 1; _semUntil[d, r] = now + 300000L; }
                         else { _semState[d, r] = 0; }
                     }
                     // An idle ring starts its next step in the same cycle, so a new edge lights
                     // without a 15 ms delay.
                     if (_semState[d, r] == 0)
                     {
-                        if (_semCwQ[d, r] > 0) { _semCwQ[d, r]--; _semCw[d, r] = true; _semState[d, r] = 1; _semUntil[d, r] = now2 + 300000L; }
-                        else if (_semCcwQ[d, r] > 0) { _semCcwQ[d, r]--; _semCw[d, r] = false; _semState[d, r] = 1; _semUntil[d, r] = now2 + 300000L; }
+                        if (_semCwQ[d, r] > 0) { _semCwQ[d, r]--; _semCw[d, r] = true; _semState[d, r] = 1; _semUntil[d, r] = now + 300000L; }
+                        else if (_semCcwQ[d, r] > 0) { _semCcwQ[d, r]--; _semCw[d, r] = false; _semState[d, r] = 1; _semUntil[d, r] = now + 300000L; }
                     }
                 }
             }
@@ -528,7 +528,7 @@ internal class DevicesTestForm : Form
             var p1comb = new bool[12];
             // A lamp stays visible while its long-press button is held, even after the 40 ms
             // stretch has run out.
-            for (int i = 0; i < 12; i++) p1comb[i] = now2 < _puls1Until[i] || puls1Long[i];
+            for (int i = 0; i < 12; i++) p1comb[i] = now < _puls1Until[i] || puls1Long[i];
 
             var p2comb = new bool[12];
             var p2long = new bool[12];
@@ -536,7 +536,7 @@ internal class DevicesTestForm : Form
             {
                 // Long-press inputs for Puls2 are p2raw[25..36], one per lamp.
                 p2long[i] = p2raw[25 + i];
-                p2comb[i] = now2 < _puls2Until[i] || p2long[i];
+                p2comb[i] = now < _puls2Until[i] || p2long[i];
             }
 
             // When the matching device isn't connected, ignore sampled presses and stretches.
@@ -544,28 +544,28 @@ internal class DevicesTestForm : Form
             if (!_isPuls2Connected()) { Array.Clear(p2comb, 0, 12); Array.Clear(p2long, 0, 12); }
 
             // Lit half rings follow the semaphores; the blue fill follows its button directly.
-            var rotafr = new RotaryFrame[8];
+            var rotFrames = new RotaryFrame[8];
             for (int i = 0; i < 8; i++)
             {
-                rotafr[i].Inner      = _semState[i, 0] == 1 && _semCw[i, 0];
-                rotafr[i].InnerAlt   = _semState[i, 0] == 1 && !_semCw[i, 0];
-                rotafr[i].Gy          = _semState[i, 1] == 1 && _semCw[i, 1];
-                rotafr[i].GyAlt       = _semState[i, 1] == 1 && !_semCw[i, 1];
-                rotafr[i].Orange       = _semState[i, 2] == 1 && _semCw[i, 2];
-                rotafr[i].OrangeAlt   = _semState[i, 2] == 1 && !_semCw[i, 2];
-                rotafr[i].FillGreen  = now2 < _rot[i].FillGreenOnUntil;
-                rotafr[i].FillBlue    = rotRaw[i][1];
+                rotFrames[i].Inner      = _semState[i, 0] == 1 && _semCw[i, 0];
+                rotFrames[i].InnerAlt   = _semState[i, 0] == 1 && !_semCw[i, 0];
+                rotFrames[i].Gy          = _semState[i, 1] == 1 && _semCw[i, 1];
+                rotFrames[i].GyAlt       = _semState[i, 1] == 1 && !_semCw[i, 1];
+                rotFrames[i].Orange       = _semState[i, 2] == 1 && _semCw[i, 2];
+                rotFrames[i].OrangeAlt   = _semState[i, 2] == 1 && !_semCw[i, 2];
+                rotFrames[i].FillGreen  = now < _rot[i].FillGreenOnUntil;
+                rotFrames[i].FillBlue    = rotRaw[i][1];
             }
 
             // A disconnected device is blanked, whatever its getters report.
-            if (!_isGC1Connected()) for (int i = 0; i < 4; i++) rotafr[i] = default;
-            if (!_isGC2Connected()) for (int i = 4; i < 8; i++) rotafr[i] = default;
+            if (!_isGC1Connected()) for (int i = 0; i < 4; i++) rotFrames[i] = default;
+            if (!_isGC2Connected()) for (int i = 4; i < 8; i++) rotFrames[i] = default;
 
             // ── UI callback ──
             bool rotChanged = false;
             for (int i = 0; i < 8; i++)
             {
-                var f = rotafr[i];
+                var f = rotFrames[i];
                 // This compares against the frame computed last cycle, not against what the UI has
                 // applied, so each change is posted once.
                 if (f.Inner != _rot[i].PrevInnerLit || f.InnerAlt != _rot[i].PrevInnerAltLit || f.Gy != _rot[i].PrevGyLit || f.GyAlt != _rot[i].PrevGyAltLit ||
@@ -587,7 +587,7 @@ internal class DevicesTestForm : Form
                 bool[] comb = (bool[])p1comb.Clone(), comb2 = (bool[])p2comb.Clone();
                 var comb1l = (bool[])puls1Long.Clone();
                 var comb2l = (bool[])p2long.Clone();
-                var frames = (RotaryFrame[])rotafr.Clone();
+                var frames = (RotaryFrame[])rotFrames.Clone();
                 bool warnCap = warn;
                 try
                 {
@@ -630,14 +630,14 @@ internal class DevicesTestForm : Form
                 _rot[i].PrevInnerCw = rotRaw[i][2]; _rot[i].PrevInnerCcw = rotRaw[i][3];
                 _rot[i].PrevGyCw     = rotRaw[i][4];    _rot[i].PrevGyCcw     = rotRaw[i][5];
                 _rot[i].PrevOrangeCw = rotRaw[i][6]; _rot[i].PrevOrangeCcw = rotRaw[i][7];
-                _rot[i].PrevInnerLit = rotafr[i].Inner;
-                _rot[i].PrevInnerAltLit = rotafr[i].InnerAlt;
-                _rot[i].PrevGyLit     = rotafr[i].Gy;
-                _rot[i].PrevGyAltLit = rotafr[i].GyAlt;
-                _rot[i].PrevOrangeLit = rotafr[i].Orange;
-                _rot[i].PrevOrangeAltLit = rotafr[i].OrangeAlt;
-                _rot[i].PrevFillGreenLit = rotafr[i].FillGreen;
-                _rot[i].PrevFillBlueLit = rotafr[i].FillBlue;
+                _rot[i].PrevInnerLit = rotFrames[i].Inner;
+                _rot[i].PrevInnerAltLit = rotFrames[i].InnerAlt;
+                _rot[i].PrevGyLit     = rotFrames[i].Gy;
+                _rot[i].PrevGyAltLit = rotFrames[i].GyAlt;
+                _rot[i].PrevOrangeLit = rotFrames[i].Orange;
+                _rot[i].PrevOrangeAltLit = rotFrames[i].OrangeAlt;
+                _rot[i].PrevFillGreenLit = rotFrames[i].FillGreen;
+                _rot[i].PrevFillBlueLit = rotFrames[i].FillBlue;
             }
             _prevT2R4B34 = r4b34; _prevT2R4B35 = r4b35; _prevT2R4B36 = r4b36;
             _prevT2R4B37 = r4b37; _prevT2R4B38 = r4b38;
