@@ -107,7 +107,7 @@ internal class DevicesTestForm : Form
     private bool _warningVisible;
     private bool _prevWarning;
     private readonly Func<bool> _isGC1Connected, _isGC2Connected, _isPuls1Connected, _isPuls2Connected;
-    private Button _closeButton = null!;
+    private Button _closeButton;
 
     /// <summary>
     /// Per-rotary state. Prev* fields hold last cycle's raw inputs for edge detection and last
